@@ -28,7 +28,7 @@ public class AppSettings
     public bool AllowPlaylist { get; set; }
     public bool SingleConnection { get; set; }
 
-    private static string SettingsPath =>
+    internal static string SettingsPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VideoD", "settings.json");
 
     public static AppSettings Load()
