@@ -24,9 +24,9 @@ public class DownloadManager(int maxConcurrent)
     private int _running;
 
     public ObservableCollection<DownloadItem> Items { get; } = new();
-    public Func<string> DownloadFolderProvider { get; set; } = () => "";
-    public Func<string> QualityProvider { get; set; } = () => "best";
-    public Func<DownloadOptions> OptionsProvider { get; set; } = () => new();
+    public required Func<string> DownloadFolderProvider { get; init; }
+    public required Func<string> QualityProvider { get; init; }
+    public required Func<DownloadOptions> OptionsProvider { get; init; }
 
     /// <summary>
     /// Items waiting or running. A cancelled item stops counting at once, before its process ends.
@@ -76,7 +76,6 @@ public class DownloadManager(int maxConcurrent)
         lock (_lock)
         {
             item.State = DownloadState.Waiting;
-            item.Cancellation = null;
             _waiting.Add(item);
         }
         StartWaiting();
@@ -183,6 +182,7 @@ public class DownloadManager(int maxConcurrent)
             if (item.Quality is "1080p" or "720p" or "480p")
                 arguments.AddRange(["-S", "res:" + item.Quality.TrimEnd('p')]);
         }
+        // One browser: Firefox, whose cookie store yt-dlp can still read on Windows.
         if (options.UseBrowserCookies) arguments.AddRange(["--cookies-from-browser", "firefox"]);
         if (options.DownloadSubtitles) arguments.Add("--write-subs");
         arguments.Add(options.AllowPlaylist ? "--yes-playlist" : "--no-playlist");
