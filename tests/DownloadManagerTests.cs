@@ -88,12 +88,16 @@ public class DownloadManagerTests(ClipServer server) : IClassFixture<ClipServer>
 
         manager.Cancel(item);
         Assert.Equal((DownloadState.Cancelled, 0), (item.State, manager.ActiveCount));
+        // A killed run ends before yt-dlp completes the file, and leaves the partial file.
+        await WaitUntil(() => File.ReadAllText(item.LogPath).Contains("İptal edildi."));
+        Assert.DoesNotContain("Download completed", File.ReadAllText(item.LogPath));
+        Assert.NotEmpty(Directory.EnumerateFiles(_folder, "*.part"));
+
         manager.Retry(item);
         await WaitUntil(() => manager.ActiveCount == 0);
 
         Assert.Equal(DownloadState.Done, item.State);
         Assert.True(File.Exists(item.FilePath));
-        Assert.Contains("İptal edildi.", File.ReadAllText(item.LogPath));
     }
 
     [Fact]
