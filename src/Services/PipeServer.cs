@@ -28,19 +28,24 @@ public sealed class PipeServer : IDisposable
             try
             {
                 await pipe.WaitForConnectionAsync(_stop.Token);
-                // The next instance listens before this one closes, so a client that connects in
-                // between is not lost.
-                await using var connected = pipe;
-                pipe = NewPipe();
-                var message = await new StreamReader(connected, Encoding.UTF8).ReadToEndAsync(_stop.Token);
-                if (!string.IsNullOrWhiteSpace(message)) MessageReceived?.Invoke(message);
             }
             catch
             {
-                // A connection that broke while waiting leaves an instance that can't be reused.
+                // A client that broke off while the pipe waited leaves an instance that can't be reused.
                 await pipe.DisposeAsync();
                 pipe = NewPipe();
+                continue;
             }
+            // The next instance listens before this one closes, so a client that connects in
+            // between is not lost.
+            await using var connected = pipe;
+            pipe = NewPipe();
+            try
+            {
+                var message = await new StreamReader(connected, Encoding.UTF8).ReadToEndAsync(_stop.Token);
+                if (!string.IsNullOrWhiteSpace(message)) MessageReceived?.Invoke(message);
+            }
+            catch { }
         }
         await pipe.DisposeAsync();
     }
