@@ -114,6 +114,8 @@ public class DownloadManager(int maxConcurrent)
         }
         finally
         {
+            Log(item, token.IsCancellationRequested ? "İptal edildi."
+                : exitCode == 0 ? "Tamamlandı." : $"Başarısız (çıkış kodu {exitCode}).");
             lock (_lock)
             {
                 _running--;
@@ -121,8 +123,6 @@ public class DownloadManager(int maxConcurrent)
                 if (!token.IsCancellationRequested)
                     item.State = exitCode == 0 ? DownloadState.Done : DownloadState.Failed;
             }
-            Log(item, token.IsCancellationRequested ? "İptal edildi."
-                : exitCode == 0 ? "Tamamlandı." : $"Başarısız (çıkış kodu {exitCode}).");
             StartWaiting();
         }
     }
@@ -195,8 +195,15 @@ public class DownloadManager(int maxConcurrent)
         return arguments;
     }
 
+    /// <summary>
+    /// Ignores I/O errors, as AppSettings.Save does, so a run always reaches its end state.
+    /// </summary>
     private static void Log(DownloadItem item, string line)
     {
-        lock (item) File.AppendAllText(item.LogPath, line + Environment.NewLine);
+        try
+        {
+            lock (item) File.AppendAllText(item.LogPath, line + Environment.NewLine);
+        }
+        catch { }
     }
 }
