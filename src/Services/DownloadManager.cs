@@ -31,7 +31,9 @@ public class DownloadManager(int maxConcurrent)
     /// <summary>
     /// Items waiting or running. A cancelled item stops counting at once, before its process ends.
     /// </summary>
-    public int ActiveCount => Items.Count(i => i.State is DownloadState.Waiting or DownloadState.Running);
+    public int ActiveCount => Items.Count(IsActive);
+
+    private static bool IsActive(DownloadItem item) => item.State is DownloadState.Waiting or DownloadState.Running;
 
     public void Enqueue(DownloadRequest request)
     {
@@ -54,7 +56,7 @@ public class DownloadManager(int maxConcurrent)
     {
         lock (_lock)
         {
-            if (item.State is not (DownloadState.Waiting or DownloadState.Running)) return;
+            if (!IsActive(item)) return;
             _waiting.Remove(item);
             item.State = DownloadState.Cancelled;
             item.Cancellation?.Cancel();
