@@ -105,12 +105,12 @@ public partial class MainWindow : Window
         var active = _manager.ActiveCount;
         if (active == 0) return;
 
-        var r = MessageBox.Show(
+        var answer = MessageBox.Show(
             $"{active} indirme sürüyor. Uygulamayı kapatırsanız bunlar duracak.\n\n" +
             "Yarım kalan dosyalar korunur; sonra 'Yeniden Dene' ile kaldığı yerden devam edebilirsiniz.\n\n" +
             "Yine de kapatılsın mı?",
             "VideoD", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (r == MessageBoxResult.No) e.Cancel = true;
+        if (answer == MessageBoxResult.No) e.Cancel = true;
     }
 
     private void Items_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
